@@ -407,7 +407,7 @@ internal class PortCommander : Form
         // then returns up to 1024 characters, and count says how many were read.
         int count = ComPort.Read(chs, 0, 1024);
 
-        ctbRead.Text = new string(chs, 0, count);
+        ctbRead.Text = ReadConv(new string(chs, 0, count));
     }
 
     private void ComExitButtonOnClick(object obj, EventArgs ea)
