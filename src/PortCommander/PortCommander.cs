@@ -1314,23 +1314,23 @@ namespace PortCommander
             g.DrawString("CTS", Font, Brushes.DarkSlateGray, 97,  38 + 7*cy/2);
             g.DrawString("RI" , Font, Brushes.DarkSlateGray, 124, 38 + 7*cy/2);
 
-          // Each lamp takes the bit from ComTimerOnTick: 0x40 (CD) is at x = 40, 0x20 (bytes to
-          // write) at 64, 0x10 (bytes to read) at 89 and 0x08 (DTR) at 114. A bit value of 0 picks
-          // red and 1 picks lime.
+          // Each lamp takes the bit from ComTimerOnTick: 0x40 (CD) is at x = 40, 0x10 (bytes to
+          // read) under RD at 64, 0x20 (bytes to write) under TD at 89 and 0x08 (DTR) at 114. A bit
+          // value of 0 picks red and 1 picks lime.
           g.FillEllipse(customBrush[(ComPortState & 0x40) >> 6],
                         new Rectangle(40,  7*cy/2 +  8, 12, 12));
           g.DrawEllipse(customPen  [(ComPortState & 0x40) >> 6],
                         new Rectangle(40,  7*cy/2 +  8, 12, 12));
 
           g.FillEllipse(customBrush[(ComPortState & 0x20) >> 5],
-                        new Rectangle(64,  7*cy/2 +  8, 12, 12));
+                        new Rectangle(89,  7*cy/2 +  8, 12, 12));
           g.DrawEllipse(customPen  [(ComPortState & 0x20) >> 5],
-                        new Rectangle(64,  7*cy/2 +  8, 12, 12));
+                        new Rectangle(89,  7*cy/2 +  8, 12, 12));
 
           g.FillEllipse(customBrush[(ComPortState & 0x10) >> 4],
-                        new Rectangle(89,  7*cy/2 +  8, 12, 12));
+                        new Rectangle(64,  7*cy/2 +  8, 12, 12));
           g.DrawEllipse(customPen  [(ComPortState & 0x10) >> 4],
-                        new Rectangle(89,  7*cy/2 +  8, 12, 12));
+                        new Rectangle(64,  7*cy/2 +  8, 12, 12));
 
           g.FillEllipse(customBrush[(ComPortState & 0x08) >> 3],
                         new Rectangle(114, 7*cy/2 +  8, 12, 12));

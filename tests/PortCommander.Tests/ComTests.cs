@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading;
@@ -188,17 +189,29 @@ namespace Tests
             Assert.Equal(new[] { -1, 100 }, new[] { port.WriteTimeout, port.ReadTimeout });
         }
 
+        static readonly int On = Color.Lime.ToArgb(), Off = Color.Red.ToArgb();
+
+        /// <summary>The colour on screen of the lamp drawn at (x, 7 * cy / 2 + y), RTS at (76, 23), RD at (64, 8), TD at (89, 8).</summary>
+        int Lamp(int x, int y)
+        {
+            var panel = Ui.Get<Panel>(form, "cpnlStatus");
+            Application.DoEvents();
+            using (var shot = new Bitmap(1, 1))
+            using (var g = Graphics.FromImage(shot))
+            {
+                g.CopyFromScreen(panel.PointToScreen(new Point(x + 6, 7 * form.Font.Height / 2 + y + 6)), Point.Empty, shot.Size);
+                return shot.GetPixel(0, 0).ToArgb();
+            }
+        }
+
         [Fact]
         public void LampsFollowTheLinesAndBytesToWriteFollowsTheWriteBox()
         {
             Ui.Click(form, "cbtnOCPort");
             var port = Port(form);
-            int painted = 0;
-            Ui.Get<Panel>(form, "cpnlStatus").Paint += (s, e) => painted++;
             Ui.Call(form, "ComTimerOnTick", null, EventArgs.Empty);
             Assert.Equal(0x4F, Ui.Get<byte>(form, "ComPortState"));
-            Application.DoEvents();
-            Assert.True(painted > 0);
+            Assert.Equal(new[] { On, Off, Off }, new[] { Lamp(76, 23), Lamp(64, 8), Lamp(89, 8) });
 
             device.Far.Write("x");
             AwaitBytes(port, 1);
@@ -206,6 +219,7 @@ namespace Tests
             Ui.Get<TextBox>(form, "ctbWrite").Text = "ABC";
             Ui.Call(form, "ComTimerOnTick", null, EventArgs.Empty);
             Assert.Equal(0x5C, Ui.Get<byte>(form, "ComPortState"));
+            Assert.Equal(new[] { Off, On, Off }, new[] { Lamp(76, 23), Lamp(64, 8), Lamp(89, 8) });
             Assert.Equal("3", Ui.Get<TextBox>(form, "ctbBytesToWrite").Text);
         }
 
