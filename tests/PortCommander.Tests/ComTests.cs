@@ -28,8 +28,7 @@ namespace Tests
 
         static SerialPort Port(object form) => Ui.Get<SerialPort>(form, "ComPort");
 
-        static string[] Log(object form) =>
-            Ui.Get<string[]>(form, "castrStatusLines").Take(Ui.Get<int>(form, "ciLastLine")).ToArray();
+        static string[] Log(object form) => Ui.Log(form, "castrStatusLines", "ciLastLine");
 
         static void AwaitBytes(SerialPort port, int count)
         {

@@ -16,12 +16,9 @@ namespace Tests
 
         public void Dispose() => Ui.Dispose(form);
 
-        static string[] Log(object form, string lines, string last) =>
-            Ui.Get<string[]>(form, lines).Take(Ui.Get<int>(form, last)).ToArray();
+        static string[] LptLog(object form) => Ui.Log(form, "lastrStatusLines", "liLastLine");
 
-        static string[] LptLog(object form) => Log(form, "lastrStatusLines", "liLastLine");
-
-        static string[] ComLog(object form) => Log(form, "castrStatusLines", "ciLastLine");
+        static string[] ComLog(object form) => Ui.Log(form, "castrStatusLines", "ciLastLine");
 
         [Fact]
         public void StartsWithIconComPanelAndInitStatus()

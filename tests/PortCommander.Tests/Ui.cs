@@ -23,6 +23,10 @@ namespace Tests
 
         public static object Call(object o, string name, params object[] args) => o.GetType().GetMethod(name, Any).Invoke(o, args);
 
+        /// <summary>The status lines logged so far, from the form's array and count of them.</summary>
+        public static string[] Log(object form, string lines, string count) =>
+            Get<string[]>(form, lines).Take(Get<int>(form, count)).ToArray();
+
         public static RadioButton Radio(object form, string group, string text) =>
             Get<GroupBox>(form, group).Controls.OfType<RadioButton>().Single(rb => rb.Text == text);
 
