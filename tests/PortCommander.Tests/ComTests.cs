@@ -10,23 +10,9 @@ namespace Tests
 {
     /// <summary>The program's COM side on the serial device, the far end played through COM1-far.</summary>
     [Collection("COM")]
-    public class ComTests : IDisposable
+    public class ComTests : OnSerialDevice
     {
-        readonly SerialDevice device;
-        readonly PortCommander.PortCommander form = Ui.Shown(new PortCommander.PortCommander());
-
-        public ComTests(SerialDevice device)
-        {
-            this.device = device;
-            device.Far.DiscardInBuffer();
-        }
-
-        public void Dispose()
-        {
-            Ui.Dispose(form);
-        }
-
-        static SerialPort Port(object form) => Ui.Get<SerialPort>(form, "ComPort");
+        public ComTests(SerialDevice device) : base(device, new PortCommander.PortCommander()) { }
 
         static string[] Log(object form) => Ui.Log(form, "castrStatusLines", "ciLastLine");
 
@@ -39,7 +25,7 @@ namespace Tests
         [Fact]
         public void PortSettingsReachThePort()
         {
-            var port = Port(form);
+            var port = Port;
             Ui.Radio(form, "cgbPort", "COM3").Checked = true;
             Assert.Equal("COM3", port.PortName);
             var baud = Ui.Get<ComboBox>(form, "ccmbBaud");
@@ -71,14 +57,14 @@ namespace Tests
             Ui.Radio(form, "cgbParity", "Mark").Checked = true;
             Ui.Click(form, "cbtnOCPort");
             Assert.Equal(new[] { "[Opening_port]", "[Opening_port_successful]" }, Log(form));
-            Assert.True(Port(form).IsOpen && Ui.Get<Panel>(form, "cpnlStatus").Visible);
+            Assert.True(Port.IsOpen && Ui.Get<Panel>(form, "cpnlStatus").Visible);
             Assert.Equal("Port Mode: 9600-8-M-1.5", Ui.Get<string>(form, "ComPortOpenMode"));
             Assert.False(Ui.Get<GroupBox>(form, "cgbPort").Enabled);
             Assert.True(Ui.Get<Button>(form, "cbtnWrite").Enabled);
 
             Ui.Click(form, "cbtnOCPort");
             Assert.Equal("[Closing_port_successful]", Log(form).Last());
-            Assert.False(Port(form).IsOpen || Ui.Get<Panel>(form, "cpnlStatus").Visible);
+            Assert.False(Port.IsOpen || Ui.Get<Panel>(form, "cpnlStatus").Visible);
             Assert.Equal("Port Mode: ", Ui.Get<string>(form, "ComPortOpenMode"));
             Assert.True(Ui.Get<GroupBox>(form, "cgbPort").Enabled);
             Assert.False(Ui.Get<Button>(form, "cbtnWrite").Enabled);
@@ -123,7 +109,7 @@ namespace Tests
         public void WriteIsRefusedWhileTheHandshakeLinesAreDown()
         {
             Ui.Click(form, "cbtnOCPort");
-            Port(form).DtrEnable = false;
+            Port.DtrEnable = false;
             Ui.Get<TextBox>(form, "ctbWrite").Text = "AB";
             Ui.Click(form, "cbtnWrite");
             Assert.Equal(new[] { "[Error: CD_is_false]", "[Error: DSR_is_false]", "[CTS_is_true]" }, Log(form).Skip(2));
@@ -135,7 +121,7 @@ namespace Tests
         public void ReceiveAppendsWaitingBytesInTheReadBase()
         {
             Ui.Click(form, "cbtnOCPort");
-            var port = Port(form);
+            var port = Port;
             Ui.Radio(form, "cgbRead", "Hex").Checked = true;
             device.Far.Write("Hi");
             AwaitBytes(port, 2);
@@ -171,7 +157,7 @@ namespace Tests
         [Fact]
         public void AdvancedSettingsReachThePortAndDefaultRestores()
         {
-            var port = Port(form);
+            var port = Port;
             var boxes = new[] { "ctbWriteBuf", "ctbWriteTO", "ctbReadBuf", "ctbReadTO" }.Select(name => Ui.Get<TextBox>(form, name)).ToArray();
             var defaults = boxes.Select(box => box.Text).ToArray();
             boxes[0].Text = "4096";
@@ -207,7 +193,7 @@ namespace Tests
         public void LampsFollowTheLinesAndBytesToWriteFollowsTheWriteBox()
         {
             Ui.Click(form, "cbtnOCPort");
-            var port = Port(form);
+            var port = Port;
             Ui.Call(form, "ComTimerOnTick", null, EventArgs.Empty);
             Assert.Equal(0x4F, Ui.Get<byte>(form, "ComPortState"));
             Assert.Equal(new[] { On, Off, Off }, new[] { Lamp(76, 23), Lamp(64, 8), Lamp(89, 8) });

@@ -11,23 +11,9 @@ namespace Tests
 {
     /// <summary>The older form, a program of its own, on the serial device.</summary>
     [Collection("COM")]
-    public class OldFormTests : IDisposable
+    public class OldFormTests : OnSerialDevice
     {
-        readonly SerialDevice device;
-        readonly old::PortCommander form = Ui.Shown(new old::PortCommander());
-
-        public OldFormTests(SerialDevice device)
-        {
-            this.device = device;
-            device.Far.DiscardInBuffer();
-        }
-
-        public void Dispose()
-        {
-            Ui.Dispose(form);
-        }
-
-        SerialPort Port => Ui.Get<SerialPort>(form, "ComPort");
+        public OldFormTests(SerialDevice device) : base(device, new old::PortCommander()) { }
 
         [Fact]
         public void SettingsReachThePortAndTheBaudBoxShowsThem()

@@ -111,6 +111,24 @@ namespace Tests
         }
     }
 
+    /// <summary>A test on the serial device through a shown form, which it disposes after.</summary>
+    public abstract class OnSerialDevice : IDisposable
+    {
+        protected readonly SerialDevice device;
+        protected readonly Form form;
+
+        protected OnSerialDevice(SerialDevice device, Form form)
+        {
+            this.device = device;
+            this.form = Ui.Shown(form);
+            device.Far.DiscardInBuffer();
+        }
+
+        protected SerialPort Port => Ui.Get<SerialPort>(form, "ComPort");
+
+        public void Dispose() => Ui.Dispose(form);
+    }
+
     [CollectionDefinition("COM")]
     public class ComCollection : ICollectionFixture<SerialDevice> { }
 }
