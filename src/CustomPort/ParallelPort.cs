@@ -133,11 +133,12 @@ namespace CustomPort
                 }
 
                 // A timeout of -1 means wait without limit; otherwise the whole string must finish
-                // within wtimeout ms of the start.
+                // within wtimeout ms of the start. A time-out leaves the port idle, as the end does.
                 if (wtimeout != -1)
                     if (!((int)((DateTime.Now.Ticks - start.Ticks) * 0.0001) <= wtimeout))
                     {
                         Console.WriteLine(wtimeout);
+                        Output(address + 2, (byte)(Input(address + 2) & 0x06));
                         throw new TimeoutException();
                     }
             }

@@ -90,6 +90,7 @@ namespace Tests
             write.Text = "AB";
             Ui.Click(form, "lbtnWrite");
             Assert.Equal("[Writing_timed_out]", LptLog(form).Last());
+            Assert.Equal(0, Ui.Inp32(0x37A) & 0x09);
         }
 
         [Fact]
