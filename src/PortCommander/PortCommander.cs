@@ -1252,6 +1252,14 @@ namespace PortCommander
 
         void SerialOnDataRecieved(object obj, EventArgs ea)
         {
+            // The port raises this on a worker thread, so it runs again on the form's thread, the
+            // only one that may change the read box and the status log.
+            if(InvokeRequired)
+            {
+                BeginInvoke(new EventHandler(SerialOnDataRecieved), obj, ea);
+                return;
+            }
+
             try
             {
                 ComAddStatus("[Reading_the_input_buffer]");

@@ -125,7 +125,15 @@ namespace Tests
             Ui.Radio(form, "cgbRead", "Hex").Checked = true;
             device.Far.Write("Hi");
             AwaitBytes(port, 2);
-            Ui.Call(form, "SerialOnDataRecieved", port, EventArgs.Empty);
+            // The port raises the event on a worker thread; the form's controls are its own thread's.
+            Control.CheckForIllegalCrossThreadCalls = true;
+            Exception error = null;
+            var worker = new Thread(() => { try { Ui.Call(form, "SerialOnDataRecieved", port, EventArgs.Empty); } catch (Exception e) { error = e; } });
+            worker.Start();
+            worker.Join();
+            Application.DoEvents();
+            Control.CheckForIllegalCrossThreadCalls = false;
+            Assert.Null(error);
             Assert.Equal("48 69 ", Ui.Get<TextBox>(form, "ctbRead").Text);
             Assert.Equal(new[] { "[Reading_the_input_buffer]", "[Reading_finished]", "2" }, Log(form).Skip(2));
         }
