@@ -13,6 +13,9 @@ internal class PortCommander : Form
         // 79*12/2 = 474.
         this.Width = 51 * this.Font.Height / 2;
         this.Height = 79 * this.Font.Height / 2;
+        // Latin-1 (code page 28591) maps each char from 0 to 255 to the byte of the same value, so
+        // Bin, Hex and Dec values of 128 to 255 go out as typed.
+        ComPort.Encoding = System.Text.Encoding.GetEncoding(28591);
         InitPanels();
     }
 

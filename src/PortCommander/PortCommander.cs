@@ -1067,11 +1067,11 @@ namespace PortCommander
         void ComOCPortButtonOnClick(object obj, EventArgs ea)
         {
             if(!copend) {
-                // NewLine and Encoding are set again before every open. With ASCII encoding, a
-                // char above 0x7F is sent as '?', so Bin, Hex and Dec values of 128 to 255 do not
-                // go out as typed.
+                // NewLine and Encoding are set again before every open. Latin-1 (code page 28591)
+                // maps each char from 0 to 255 to the byte of the same value, so Bin, Hex and Dec
+                // values of 128 to 255 go out as typed and come back as they were sent.
                 ComPort.NewLine = '\r'.ToString();
-                ComPort.Encoding = Encoding.ASCII;
+                ComPort.Encoding = Encoding.GetEncoding(28591);
                 
                 try
                 {

@@ -92,9 +92,9 @@ namespace Tests
                          Log(form).Skip(2));
 
             Ui.Radio(form, "cgbWrite", "Hex").Checked = true;
-            write.Text = "43 44";
+            write.Text = "43 C8";
             Ui.Click(form, "cbtnWrite");
-            Assert.Equal("CD", device.Read(2));
+            Assert.Equal("C\u00c8", device.Read(2));
 
             Ui.Radio(form, "cgbWrite", "Bin").Checked = true;
             write.Text = "12";
@@ -123,7 +123,7 @@ namespace Tests
             Ui.Click(form, "cbtnOCPort");
             var port = Port;
             Ui.Radio(form, "cgbRead", "Hex").Checked = true;
-            device.Far.Write("Hi");
+            device.Far.Write("H\u00ff");
             AwaitBytes(port, 2);
             // The port raises the event on a worker thread; the form's controls are its own thread's.
             Control.CheckForIllegalCrossThreadCalls = true;
@@ -134,7 +134,7 @@ namespace Tests
             Application.DoEvents();
             Control.CheckForIllegalCrossThreadCalls = false;
             Assert.Null(error);
-            Assert.Equal("48 69 ", Ui.Get<TextBox>(form, "ctbRead").Text);
+            Assert.Equal("48 FF ", Ui.Get<TextBox>(form, "ctbRead").Text);
             Assert.Equal(new[] { "[Reading_the_input_buffer]", "[Reading_finished]", "2" }, Log(form).Skip(2));
         }
 

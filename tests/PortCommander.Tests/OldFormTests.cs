@@ -59,9 +59,9 @@ namespace Tests
             Ui.Click(form, "cbtnSwitch");
             var write = Ui.Get<TextBox>(form, "ctbWrite");
             Ui.Radio(form, "cgbWrite", "Hex").Checked = true;
-            write.Text = "41 42";
+            write.Text = "41 C8";
             Ui.Click(form, "cbtnWrite");
-            Assert.Equal("AB", device.Read(2));
+            Assert.Equal("A\u00c8", device.Read(2));
 
             write.Text = "4G";
             Ui.Click(form, "cbtnWrite");
@@ -76,9 +76,9 @@ namespace Tests
             Ui.Click(form, "cbtnSwitch");
             Ui.Radio(form, "cgbRead", "Hex").Checked = true;
             // Mono's SerialPort.Read(char[], ...) waits for the whole count, here 1024, where .NET returns what has come.
-            device.Far.Write(new string('A', 1023) + "B");
+            device.Far.Write(new string('A', 1023) + "\u00c8");
             Ui.Click(form, "cbtnRead");
-            Assert.Equal(string.Concat(Enumerable.Repeat("41", 1023)) + "42", Ui.Get<TextBox>(form, "ctbRead").Text);
+            Assert.Equal(string.Concat(Enumerable.Repeat("41", 1023)) + "C8", Ui.Get<TextBox>(form, "ctbRead").Text);
         }
 
         [Fact]

@@ -84,7 +84,7 @@ namespace Tests
     public class SerialDevice : IDisposable
     {
         readonly Process socat;
-        public readonly SerialPort Far = new SerialPort("COM1-far") { ReadTimeout = 3000 };
+        public readonly SerialPort Far = new SerialPort("COM1-far") { ReadTimeout = 3000, Encoding = System.Text.Encoding.GetEncoding(28591) };
 
         public SerialDevice()
         {
