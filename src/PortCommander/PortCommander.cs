@@ -1043,7 +1043,7 @@ namespace PortCommander
                 }
                 
                 if(writeOk)
-                    ComAddStatus("[Sent_" + Math.Min(str.Length, StrToNum(ctbWriteBuf.Text)).ToString() + "_bytes]");
+                    ComAddStatus("[Sent_" + Math.Min(str.Length, ComPort.WriteBufferSize).ToString() + "_bytes]");
             }
             else ComAddStatus("[Wrong_input]");
         }

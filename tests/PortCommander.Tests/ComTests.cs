@@ -83,6 +83,7 @@ namespace Tests
         [Fact]
         public void WriteConvertsAndSendsToTheFarEnd()
         {
+            Ui.Get<TextBox>(form, "ctbWriteBuf").Text = "";
             Ui.Click(form, "cbtnOCPort");
             var write = Ui.Get<TextBox>(form, "ctbWrite");
             write.Text = "AB";
