@@ -16,6 +16,8 @@ internal class PortCommander : Form
         // Latin-1 (code page 28591) maps each char from 0 to 255 to the byte of the same value, so
         // Bin, Hex and Dec values of 128 to 255 go out as typed.
         ComPort.Encoding = System.Text.Encoding.GetEncoding(28591);
+        // A Read that gets nothing gives up after 100 ms rather than hold the window.
+        ComPort.ReadTimeout = 100;
         InitPanels();
     }
 
@@ -405,10 +407,21 @@ internal class PortCommander : Form
     private void ComReadButtonOnClick(object obj, EventArgs ea)
     {
         char[] chs = new char[1024];
+        int count;
 
-        // With the default ReadTimeout this call waits until at least one character arrives. It
-        // then returns up to 1024 characters, and count says how many were read.
-        int count = ComPort.Read(chs, 0, 1024);
+        // This call waits at most ReadTimeout for the first character, then returns up to 1024
+        // characters, and count says how many were read. A time-out is shown as the open and close
+        // errors are, and the read box is left as it was.
+        try
+        {
+            count = ComPort.Read(chs, 0, 1024);
+        }
+        catch (TimeoutException e)
+        {
+            MessageBox.Show(e.Message);
+
+            return;
+        }
 
         ctbRead.Text = ReadConv(new string(chs, 0, count));
     }

@@ -78,7 +78,11 @@ namespace Tests
             // Mono's SerialPort.Read(char[], ...) waits for the whole count, here 1024, where .NET returns what has come.
             device.Far.Write(new string('A', 1023) + "\u00c8");
             Ui.Click(form, "cbtnRead");
-            Assert.Equal(string.Concat(Enumerable.Repeat("41", 1023)) + "C8", Ui.Get<TextBox>(form, "ctbRead").Text);
+            var shown = string.Concat(Enumerable.Repeat("41", 1023)) + "C8";
+            Assert.Equal(shown, Ui.Get<TextBox>(form, "ctbRead").Text);
+
+            Assert.Single(Ui.Answering(DialogResult.OK, () => Ui.Click(form, "cbtnRead")));
+            Assert.Equal(shown, Ui.Get<TextBox>(form, "ctbRead").Text);
         }
 
         [Fact]
