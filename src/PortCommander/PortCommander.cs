@@ -79,6 +79,12 @@ namespace PortCommander
         int ciLastLine = 0;
         string[] castrStatusLines = new string[1024];
         /// <summary>
+        /// Each panel saves its log to a file of its own in the user's documents folder, which a
+        /// standard user may write to, so one panel's save does not replace the other's log.
+        /// </summary>
+        static string cstrLogPath = System.IO.Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "com_status.log");
+        /// <summary>
         /// The start value 0xFF can never be produced by ComTimerOnTick, because it never sets bit
         /// 7. The first tick after the port opens therefore always differs and repaints the lamps.
         /// </summary>
@@ -92,6 +98,8 @@ namespace PortCommander
         int liDefWDelay, liDefWTO, liDefRTO;
         int liLastLine = 0;
         string[] lastrStatusLines = new string[1024];
+        static string lstrLogPath = System.IO.Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "lpt_status.log");
         int LptPortState = 0x1FFFF;
 
         int cx, cy;
@@ -1223,9 +1231,8 @@ namespace PortCommander
         }
 
         /// <summary>
-        /// The status is written to the fixed path C:\status.log, the same file that
-        /// LptSaveStatusButtonOnClick and both AddStatus methods use, so each save replaces
-        /// whatever was written there before.
+        /// The status is written to cstrLogPath, the file that ComAddStatus also saves to, so each
+        /// save replaces the COM log written there before.
         /// </summary>
         void ComSaveStatusButtonOnClick(object obj, EventArgs ea)
         {
@@ -1234,13 +1241,13 @@ namespace PortCommander
             for(int ctr = 0; ctr < 1024; ctr++)
                 savebuf += castrStatusLines[ctr] + '\n';
             
-            System.IO.File.WriteAllText(@"C:\status.log", savebuf);
+            System.IO.File.WriteAllText(cstrLogPath, savebuf);
             
             // Only the array is replaced here and ciLastLine keeps its count, so new lines
             // continue at the old index.
             castrStatusLines = new string[1024];
             
-            clblStatus.Text  = "[Log_saved_" + @"C:\status.log" + "]\n";
+            clblStatus.Text  = "[Log_saved_" + cstrLogPath + "]\n";
             clblStatus.Text += "[Log_buffer_cleared]\n";
         }
 
@@ -1580,11 +1587,11 @@ namespace PortCommander
             for(int ctr = 0; ctr < 1024; ctr++)
                 savebuf += lastrStatusLines[ctr] + '\n';
             
-            System.IO.File.WriteAllText(@"C:\status.log", savebuf);
+            System.IO.File.WriteAllText(lstrLogPath, savebuf);
             
             lastrStatusLines = new string[1024];
             
-            llblStatus.Text  = "[Log_saved_" + @"C:\status.log" + "]\n";
+            llblStatus.Text  = "[Log_saved_" + lstrLogPath + "]\n";
             llblStatus.Text += "[Log_buffer_cleared]\n";
         }
 
@@ -2112,7 +2119,7 @@ namespace PortCommander
 
         /// <summary>
         /// The log holds at most 1024 lines. When line 1024 is reached, the user is asked to save
-        /// to C:\status.log or to discard, and ciLastLine goes back to 0 either way before the new
+        /// to cstrLogPath or to discard, and ciLastLine goes back to 0 either way before the new
         /// line is stored.
         /// </summary>
         void ComAddStatus(string status)
@@ -2127,12 +2134,12 @@ namespace PortCommander
                 for(int ctr = 0; ctr < 1024; ctr++)
                     savebuf += castrStatusLines[ctr] + '\n';
                 
-                System.IO.File.WriteAllText(@"C:\status.log", savebuf);
+                System.IO.File.WriteAllText(cstrLogPath, savebuf);
                 
                 castrStatusLines = new string[1024];
                 ciLastLine = 0;
                 
-                clblStatus.Text  = "[Log_saved_" + @"C:\status.log" + "]\n";
+                clblStatus.Text  = "[Log_saved_" + cstrLogPath + "]\n";
                 clblStatus.Text += "[Log_buffer_cleared]\n";
                 break;
             
@@ -2171,12 +2178,12 @@ namespace PortCommander
                 for(int ctr = 0; ctr < 1024; ctr++)
                     savebuf += lastrStatusLines[ctr] + '\n';
                 
-                System.IO.File.WriteAllText(@"C:\status.log", savebuf);
+                System.IO.File.WriteAllText(lstrLogPath, savebuf);
                 
                 lastrStatusLines = new string[1024];
                 liLastLine = 0;
                 
-                llblStatus.Text  = "[Log_saved_" + @"C:\status.log" + "]\n";
+                llblStatus.Text  = "[Log_saved_" + lstrLogPath + "]\n";
                 llblStatus.Text += "[Log_buffer_cleared]\n";
                 break;
             

@@ -20,6 +20,9 @@ namespace Tests
 
         static string[] ComLog(object form) => Ui.Log(form, "castrStatusLines", "ciLastLine");
 
+        static string LogFile(string panel) =>
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), panel + "_status.log");
+
         [Fact]
         public void StartsWithIconComPanelAndInitStatus()
         {
@@ -196,12 +199,14 @@ namespace Tests
             Assert.Equal("l5\nl6\nl7\nl8\nl9\n", Ui.Get<Label>(form, "llblStatus").Text);
 
             Ui.Click(form, "cbtnSaveStatus");
-            Assert.StartsWith("c0\nc1\n", File.ReadAllText(@"C:\status.log"));
-            Assert.Equal("[Log_saved_C:\\status.log]\n[Log_buffer_cleared]\n", Ui.Get<Label>(form, "clblStatus").Text);
+            Assert.StartsWith("c0\nc1\n", File.ReadAllText(LogFile("com")));
+            Assert.Equal("[Log_saved_" + LogFile("com") + "]\n[Log_buffer_cleared]\n", Ui.Get<Label>(form, "clblStatus").Text);
             Ui.Click(form, "cbtnSwitch");
             Ui.Click(form, "lbtnSaveStatus");
-            Assert.StartsWith("l0\nl1\n", File.ReadAllText(@"C:\status.log"));
-            File.Delete(@"C:\status.log");
+            Assert.StartsWith("l0\nl1\n", File.ReadAllText(LogFile("lpt")));
+            Assert.StartsWith("c0\nc1\n", File.ReadAllText(LogFile("com")));
+            File.Delete(LogFile("com"));
+            File.Delete(LogFile("lpt"));
         }
 
         [Fact]
@@ -211,14 +216,14 @@ namespace Tests
                 Ui.Call(form, "ComAddStatus", "c" + n);
             Assert.Single(Ui.Answering(DialogResult.No, () => Ui.Call(form, "ComAddStatus", "after no")));
             Assert.Equal(new[] { "after no" }, ComLog(form));
-            Assert.False(File.Exists(@"C:\status.log"));
+            Assert.False(File.Exists(LogFile("com")));
 
             for (int n = 0; n < 1024; n++)
                 Ui.Call(form, "LptAddStatus", "l" + n);
             Assert.Single(Ui.Answering(DialogResult.Yes, () => Ui.Call(form, "LptAddStatus", "after yes")));
             Assert.Equal(new[] { "after yes" }, LptLog(form));
-            Assert.StartsWith("l0\nl1\n", File.ReadAllText(@"C:\status.log"));
-            File.Delete(@"C:\status.log");
+            Assert.StartsWith("l0\nl1\n", File.ReadAllText(LogFile("lpt")));
+            File.Delete(LogFile("lpt"));
         }
 
         [Fact]
