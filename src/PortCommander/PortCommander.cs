@@ -1128,6 +1128,15 @@ namespace PortCommander
                     // leaves the controls in their closed-port state.
                     return;
                 }
+
+                // A port that another program holds is refused with this, not an IOException.
+                catch(UnauthorizedAccessException)
+                {
+                    ComAddStatus("[Opening_port_failed]");
+                    ComAddStatus("[Access_to_" + ComPort.PortName + "_denied]");
+
+                    return;
+                }
             }
             
             else
