@@ -31,6 +31,7 @@ namespace CustomPort
 
         public ParallelPort(string strname)
         {
+            address = 0x378;
             PortName = strname;
             wdelay = -1;
             wtimeout = -1;
@@ -92,9 +93,9 @@ namespace CustomPort
             set 
             {
                 name = value;
-                // Names other than LPT1 to LPT3 leave the address unchanged; the string-only
-                // constructor then leaves it 0.
-                switch (name)
+                // LPT1 to LPT3 are matched in any case. Other names leave the address unchanged,
+                // so the string constructor then keeps LPT1's, as the default one does.
+                switch (name.ToUpper())
                 {
                     case "LPT1": address = 0x378; break;
                     case "LPT2": address = 0x278; break;

@@ -29,8 +29,8 @@ namespace Tests
         [Fact]
         public void PortNamePicksLptAddressesAndLeavesOthers()
         {
-            Assert.Equal(0x3BC, Ui.Get<int>(new ParallelPort("LPT3"), "address"));
-            Assert.Equal(0, Ui.Get<int>(new ParallelPort("COM1"), "address"));
+            Assert.Equal(0x3BC, Ui.Get<int>(new ParallelPort("lpt3"), "address"));
+            Assert.Equal(0x378, Ui.Get<int>(new ParallelPort("COM1"), "address"));
             var port = new ParallelPort { PortName = "LPT2" };
             port.PortName = "LPT9";
             Assert.Equal(0x278, Ui.Get<int>(port, "address"));
