@@ -379,8 +379,8 @@ internal class PortCommander : Form
     {
         TextBox tb = (TextBox)obj;
 
-        // A zero result, which an empty box gives, is not applied, so the port keeps its last
-        // rate.
+        // A zero result, which an empty box or a stray character gives, is not applied, so the
+        // port keeps its last rate.
         int baud = StrToNum(tb.Text);
 
         if (baud > 0)
@@ -638,8 +638,8 @@ internal class PortCommander : Form
     }
 
     /// <summary>
-    /// Builds the number digit by digit, so "9600" gives 9600. Nothing is checked, so a non-digit
-    /// adds its distance from '0', which can be negative, and very long input wraps around int.
+    /// Builds the number digit by digit, so "9600" gives 9600. Any other character, such as a
+    /// trailing space, gives 0, and very long input wraps around int.
     /// </summary>
     private int StrToNum(string str)
     {
@@ -647,6 +647,9 @@ internal class PortCommander : Form
 
         for (int i = 0; i < str.Length; i++)
         {
+            if (str[i] < '0' || '9' < str[i])
+                return 0;
+
             n *= 10;
             n += str[i] - '0';
         } 
