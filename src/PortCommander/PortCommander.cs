@@ -1057,12 +1057,13 @@ namespace PortCommander
         }
         
         /// <summary>
-        /// This clears the shown input and also discards any pending output in the driver buffer.
+        /// This clears the shown input and also discards any input still waiting in the driver
+        /// buffer.
         /// </summary>
         void ComClearButtonOnClick(object obj, EventArgs ea)
         {
             ctbRead.Text = string.Empty;
-            ComPort.DiscardOutBuffer();
+            ComPort.DiscardInBuffer();
         }
         
         void ComExitButtonOnClick(object obj, EventArgs ea)
