@@ -1253,9 +1253,10 @@ namespace PortCommander
             
             System.IO.File.WriteAllText(cstrLogPath, savebuf);
             
-            // Only the array is replaced here and ciLastLine keeps its count, so new lines
-            // continue at the old index.
+            // The array is replaced and ciLastLine starts again at 0, as when a full buffer is
+            // saved.
             castrStatusLines = new string[1024];
+            ciLastLine = 0;
             
             clblStatus.Text  = "[Log_saved_" + cstrLogPath + "]\n";
             clblStatus.Text += "[Log_buffer_cleared]\n";
@@ -1600,6 +1601,7 @@ namespace PortCommander
             System.IO.File.WriteAllText(lstrLogPath, savebuf);
             
             lastrStatusLines = new string[1024];
+            liLastLine = 0;
             
             llblStatus.Text  = "[Log_saved_" + lstrLogPath + "]\n";
             llblStatus.Text += "[Log_buffer_cleared]\n";
