@@ -1304,7 +1304,7 @@ namespace PortCommander
         void ComStatusPanelOnPaint(object obj, EventArgs ea)
         {
             // This draws through a new Graphics on the panel rather than the one passed with the
-            // event. It is disposed at the end of the method.
+            // event. It is disposed at the end of the method, with the pen and the path.
             Graphics g = ((Panel)obj).CreateGraphics();
 
             System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath();
@@ -1391,6 +1391,8 @@ namespace PortCommander
                       new Rectangle(126, 7*cy/2 + 23, 12, 12));
 
             g.Dispose();
+            blackPen.Dispose();
+            path.Dispose();
         }
 
         void ComTimerOnTick(object obj, EventArgs ea)
@@ -1758,6 +1760,9 @@ namespace PortCommander
             }
             
         g.Dispose();
+        tmpFont.Dispose();
+        blackPen.Dispose();
+        path.Dispose();
         }
 
         void LptTimerOnTick(object obj, EventArgs ea)
