@@ -1271,12 +1271,15 @@ namespace PortCommander
         void SerialOnDataRecieved(object obj, EventArgs ea)
         {
             // The port raises this on a worker thread, so it runs again on the form's thread, the
-            // only one that may change the read box and the status log.
+            // only one that may change the read box and the status log. By then the user may have
+            // closed the port, and there is nothing left to read.
             if(InvokeRequired)
             {
                 BeginInvoke(new EventHandler(SerialOnDataRecieved), obj, ea);
                 return;
             }
+            if(!ComPort.IsOpen)
+                return;
 
             try
             {
