@@ -410,8 +410,8 @@ internal class PortCommander : Form
         int count;
 
         // This call waits at most ReadTimeout for the first character, then returns up to 1024
-        // characters, and count says how many were read. A time-out is shown as the open and close
-        // errors are, and the read box is left as it was.
+        // characters, and count says how many were read. A time-out is shown in a message box,
+        // and the read box is left as it was.
         try
         {
             count = ComPort.Read(chs, 0, 1024);
