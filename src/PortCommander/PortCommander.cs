@@ -1105,8 +1105,8 @@ namespace PortCommander
                     // The StopBits enum numbers One as 1, Two as 2 and OnePointFive as 3, so
                     // values below 3 can be printed as their number and only 3 needs the "1.5"
                     // text. For example, the result is "Port Mode: 9600-8-N-1".
-                    if((int)ComPort.StopBits < 3) ComPortOpenMode += ((int)ComPort.StopBits);
-                    else                          ComPortOpenMode += "1.5";
+                    if(ComPort.StopBits < StopBits.OnePointFive) ComPortOpenMode += ((int)ComPort.StopBits);
+                    else                                         ComPortOpenMode += "1.5";
                     
                     cpnlStatus.Show();
 
