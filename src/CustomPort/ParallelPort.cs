@@ -110,7 +110,7 @@ namespace CustomPort
             int i;
 
             // Control bit 0x1 is held high for the whole transfer and cleared at the end.
-            Output(address + 2, (byte)(Input(address + 2) | 0x1));
+            Output(address + (int)SubAddress.Control, (byte)(Input(address + (int)SubAddress.Control) | 0x1));
 
             // Each character takes two steps: even i puts the byte out and raises control bit 0x8,
             // odd i clears it. For "AB" i runs 0..4, and step i waits until i * wdelay / 2 ms have
@@ -126,9 +126,9 @@ namespace CustomPort
                         if ((i % 2) == 0)
                         {
                             Output(address + (int)wsubaddress, (byte)value[i / 2]);
-                            Output(address + 2, (byte)(Input(address + 2) | 0x8));
+                            Output(address + (int)SubAddress.Control, (byte)(Input(address + (int)SubAddress.Control) | 0x8));
                         }
-                        else Output(address + 2, (byte)(Input(address + 2) & 0x07));
+                        else Output(address + (int)SubAddress.Control, (byte)(Input(address + (int)SubAddress.Control) & 0x07));
                     }
                     i++;
                 }
@@ -139,14 +139,14 @@ namespace CustomPort
                     if (!((int)((DateTime.Now.Ticks - start.Ticks) * 0.0001) <= wtimeout))
                     {
                         Console.WriteLine(wtimeout);
-                        Output(address + 2, (byte)(Input(address + 2) & 0x06));
+                        Output(address + (int)SubAddress.Control, (byte)(Input(address + (int)SubAddress.Control) & 0x06));
                         throw new TimeoutException();
                     }
             }
 
             // Masking with 0x06 clears bits 0x1 and 0x8 together, so the port is left idle after
             // the last character.
-            Output(address + 2, (byte)(Input(address + 2) & 0x06));
+            Output(address + (int)SubAddress.Control, (byte)(Input(address + (int)SubAddress.Control) & 0x06));
         }
 
         public string Read()
@@ -159,7 +159,7 @@ namespace CustomPort
 
                 // Waits for control bit 0x8 to rise. 1000000 ticks is 100 ms; if no strobe arrives
                 // in that time the text read so far is returned, possibly empty.
-                while ((Input(address + 2) & 0x08) == 0)
+                while ((Input(address + (int)SubAddress.Control) & 0x08) == 0)
                     if (!(DateTime.Now.Ticks - start.Ticks <= 1000000L))
                         return data;
 
@@ -169,7 +169,7 @@ namespace CustomPort
                 // This loop has no timeout.
                 do
                 {
-                } while ((Input(address + 2) & 0x08) == 0x08);
+                } while ((Input(address + (int)SubAddress.Control) & 0x08) == 0x08);
                 
             }
         }
@@ -182,7 +182,7 @@ namespace CustomPort
             // reads bit 2, pin 17 bit 3.
             if (pin == 1 || pin == 14 || pin == 16 || pin == 17)
             {
-                temp = Input(address + 2);
+                temp = Input(address + (int)SubAddress.Control);
 
                 switch (pin)
                 {
@@ -194,7 +194,7 @@ namespace CustomPort
 
             if ((pin >= 10 && pin <= 13) || pin == 15)
             {
-                temp = Input(address + 1);
+                temp = Input(address + (int)SubAddress.Status);
 
                 switch (pin)
                 {
